@@ -54,6 +54,7 @@ namespace arxWorker {
             };
             if ( testnet ) {
                 options.UsdFuturesApiOptions.BaseAddress = "https://testnet.binancefuture.com";
+                optionsSocket.UsdFuturesStreamsOptions.BaseAddress = "wss://stream.binancefuture.com";
             }
             BinanceClient.SetDefaultOptions(options);
             BinanceSocketClient.SetDefaultOptions(optionsSocket);
@@ -87,8 +88,9 @@ namespace arxWorker {
         }
 
         private async Task<bool> DoLoginKern() {
-            // Each attempt starts a new socket client, so subscriptions from a failed attempt are
-            // not reused.
+            // Each attempt closes the socket client of the attempt before and starts a new one, so
+            // subscriptions from a failed attempt neither stay open nor are reused.
+            await DoUnsubscribeBinance();
             _socketClient = new BinanceSocketClient();
             if ( _retried > 0 ) {
                 string xtimes = "second";
@@ -252,8 +254,17 @@ namespace arxWorker {
             }
         }
 
-        void onListenKeyExpired(DataEvent<Binance.Net.Objects.Models.BinanceStreamEvent> obj) {
-            throw new Exception("onListenKeyExpired");
+        // A new listen key is started and subscribed, so order updates go on.
+        async void onListenKeyExpired(DataEvent<Binance.Net.Objects.Models.BinanceStreamEvent> obj) {
+            try {
+                await RegUserDataStreams();
+                AddServerInfo("Listen key expired. User data stream is renewed.");
+            } catch ( Exception ex ) {
+                var msg = "onListenKeyExpired exception: " + ex.Message;
+                AddServerInfo(msg);
+                var _x = Global.monitor.SendMessage(msg);
+                var _y = ClsUtil.TeleString(msg);
+            }
         }
 
 
@@ -263,6 +274,7 @@ namespace arxWorker {
             this.ValidateInfo(info.Success, info.Error);
             this._listenKey = info.Data;
             var info2 = await _socketClient.UsdFuturesStreams.SubscribeToUserDataUpdatesAsync(_listenKey, null, null, null, OrderUpdateHandler, onListenKeyExpired);
+            this.ValidateInfo(info2.Success, info2.Error);
         }
         private async Task DoSubscribeProducts() {
             AddServerInfo("BaseCoin = " + Global.account.BaseCoin);
@@ -424,14 +436,15 @@ namespace arxWorker {
             _last_binance = hms;
             // The first tick of each run, and every tick in the same minute as the last emitted
             // index, only records the minute. An index quote is built at most once per minute, on
-            // the first second that has both a Binance and a Coinbase trade.
-            if ( _quoted_ts == -1 || _quoted_ts == hm ) {
-                _quoted_ts = hm;
-                return;
-            }
+            // the first second that has both a Binance and a Coinbase trade. The gate is kept under
+            // the same lock as the pairing, as the Coinbase handler runs on another thread.
             QuoteEntry? qe = null;
             bool q_ok = false;
             lock ( _index_lock ) {
+                if ( _quoted_ts == -1 || _quoted_ts == hm ) {
+                    _quoted_ts = hm;
+                    return;
+                }
                 var key_b = $"B{hms}";
                 var key_c = $"C{hms}";
                 // Pairing rule: a Coinbase entry for this exact second completes the quote.
@@ -477,14 +490,14 @@ namespace arxWorker {
                     _last_coinbase = hms;
                     // Same minute gate as BinanceIndexHandler. Both handlers share _quoted_ts and
                     // _dictQuote, so they must keep the same key scheme ("B"/"C" plus second of
-                    // day).
-                    if ( _quoted_ts == -1 || _quoted_ts == hm ) {
-                        _quoted_ts = hm;
-                        return;
-                    }
+                    // day), and the same lock.
                     QuoteEntry? qe = null;
                     bool q_ok = false;
                     lock ( _index_lock ) {
+                        if ( _quoted_ts == -1 || _quoted_ts == hm ) {
+                            _quoted_ts = hm;
+                            return;
+                        }
                         var key_b = $"B{hms}";
                         var key_c = $"C{hms}";
                         // A waiting Binance half for this second gets price2 filled and is
@@ -607,12 +620,13 @@ namespace arxWorker {
 
                 var filled = false;
                 // Polls about once per second until the order is filled. This loop has no count
-                // limit, so it only ends on a fill, an edit failure or an exception.
+                // limit, so it only ends on a fill, an order cancelled, expired or rejected outside
+                // this code, an edit failure or an exception.
                 for ( int i = 1; !filled; i++ ) {
                     Thread.Sleep(1000);
                     var info3 = await client.UsdFuturesApi.Trading.GetOrderAsync(symbol, orderId);
-                    // A failed status query is reported and retried on the next pass. It does not
-                    // abandon the order.
+                    // A failed status or order book query is reported and retried on the next pass.
+                    // It does not abandon the order.
                     if ( !info3.Success ) {
                         SmartLimitOrderError($"GetOrderAsync code={info3.Error?.Code} msg={info3.Error?.Message}");
                         continue;
@@ -624,7 +638,15 @@ namespace arxWorker {
                         filled = true;
                         return orderId.ToString(); //Filled
                     }
+                    if ( info3.Data.Status == OrderStatus.Canceled || info3.Data.Status == OrderStatus.Expired || info3.Data.Status == OrderStatus.Rejected ) {
+                        SmartLimitOrderError($"Order {orderId} is {info3.Data.Status}.");
+                        return "";
+                    }
                     var info4 = await client.UsdFuturesApi.ExchangeData.GetOrderBookAsync(symbol, 5);
+                    if ( !info4.Success ) {
+                        SmartLimitOrderError($"GetOrderBookAsync code={info4.Error?.Code} msg={info4.Error?.Message}");
+                        continue;
+                    }
                     // The best price on the same side is taken again. The order is moved only when
                     // it differs from the current limit.
                     decimal price2 = (bs == OrderSide.Buy) ? info4.Data.Bids.First().Price : info4.Data.Asks.First().Price;

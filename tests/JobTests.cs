@@ -65,12 +65,14 @@ namespace arxWorker.Tests
         [Fact]
         public async Task BreakoutLinesEnterStopAndTakeProfitAtTheExchange()
         {
-            // One live trade, at half a minute that draws no line, fills the take-profit order.
+            // One live trade, at half a minute that draws no line, fills the take-profit order. It
+            // comes 10 s after the start but 1.5 hours of feed time later, after the user stream's
+            // listen key has expired once (60 minutes of feed time).
             var now = DateTime.UtcNow;
-            var fill = now.AddSeconds(90 - now.Second + 30);
+            var fill = now.AddMinutes(90).AddSeconds(90 - now.Second + 30);
             if ((fill.Hour * 60 + fill.Minute) % 5 == 0) fill = fill.AddMinutes(1);
             var sec = (int)(fill - now).TotalSeconds;
-            using var exchange = new StandInExchange(new[] { "-60,BTCUSDT,100", $"{sec},BTCUSDT,120" }, sec / 8.0);
+            using var exchange = new StandInExchange(new[] { "-60,BTCUSDT,100", $"{sec},BTCUSDT,120" }, sec / 10.0);
 
             var stg = (StgBDS)Configure("StgBDS", new
             {
@@ -167,6 +169,14 @@ namespace arxWorker.Tests
 
                 Assert.Equal("", await Global.agent.DoMarketOrder(new ClsOrder { coin = "XRP", basecoin = "USDT", qty = 1 }));
                 Assert.Contains("DoMarketOrder exception", log.ToString());
+
+                // Cancelled outside while it chases: the exchange numbers orders from 1000.
+                stg.等單時間 = 0;
+                var chase = Global.agent.DoSmartLimitOrder(new ClsOrder { coin = "BTC", basecoin = "USDT", qty = 0.001m, price = 30000 });
+                await Task.Delay(1500);
+                await Global.agent.DoCancelOrder("BTCUSDT", "1001");
+                Assert.Same(chase, await Task.WhenAny(chase, Task.Delay(10000)));
+                Assert.Equal("", await chase);
             }
             finally
             {

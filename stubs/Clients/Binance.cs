@@ -12,6 +12,7 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
+using Newtonsoft.Json.Linq;
 using Binance.Net.Clients;
 using Binance.Net.Enums;
 using Binance.Net.Objects.Models;
@@ -65,7 +66,7 @@ namespace Binance.Net.Enums
     public enum OrderSide { Buy, Sell }
     public enum FuturesOrderType { Limit, Market }
     public enum TimeInForce { GoodTillCanceled }
-    public enum OrderStatus { New, PartiallyFilled, Filled, Canceled }
+    public enum OrderStatus { New, PartiallyFilled, Filled, Canceled, Rejected, Expired }
     public enum KlineInterval { OneMinute }
 }
 
@@ -87,6 +88,7 @@ namespace Binance.Net.Objects
     {
         public ApiCredentials ApiCredentials { get; set; }
         public LogLevel LogLevel { get; set; }
+        public BinanceApiOptions UsdFuturesStreamsOptions { get; } = new BinanceApiOptions();
     }
 }
 
@@ -344,11 +346,17 @@ namespace Binance.Net.Clients
         public Task<WebCallResult<bool>> SubscribeToAggregatedTradeUpdatesAsync(string symbol, Action<DataEvent<BinanceStreamAggregatedTrade>> onMessage) =>
             _client.Subscribe("trade/" + symbol, onMessage);
 
-        /// <summary>The stand-in exchange sends order updates only; the other handlers are never called.</summary>
+        /// <summary>The stand-in exchange sends order updates and the listen key's expiry; the other handlers are never called.</summary>
         public Task<WebCallResult<bool>> SubscribeToUserDataUpdatesAsync(string listenKey,
             Action<DataEvent<BinanceStreamEvent>> onLeverageUpdate, Action<DataEvent<BinanceStreamEvent>> onMarginUpdate,
             Action<DataEvent<BinanceStreamEvent>> onAccountUpdate, Action<DataEvent<BinanceFuturesStreamOrderUpdate>> onOrderUpdate,
             Action<DataEvent<BinanceStreamEvent>> onListenKeyExpired) =>
-            _client.Subscribe("user/" + listenKey, onOrderUpdate);
+            _client.Subscribe<JObject>("user/" + listenKey, e =>
+            {
+                if ((string)e.Data["e"] == "listenKeyExpired")
+                    onListenKeyExpired?.Invoke(new DataEvent<BinanceStreamEvent>(new BinanceStreamEvent()));
+                else
+                    onOrderUpdate?.Invoke(new DataEvent<BinanceFuturesStreamOrderUpdate>(e.Data.ToObject<BinanceFuturesStreamOrderUpdate>()));
+            });
     }
 }

@@ -3,6 +3,8 @@
 // Bot API's sendMessage. Not the real services: it replays a CSV of trades and keeps one USDT account.
 //   dotnet run --project stubs/Exchange -- FEED.csv [wallet] [speed]
 // Feed lines are `seconds,SYMBOL,price`, seconds counted from the start; negative lines are history.
+// A listen key lives 60 minutes of feed time from its start or last keep-alive; then its stream gets
+// listenKeyExpired and no more order updates.
 using System.Globalization;
 using System.Net.WebSockets;
 using System.Text;
@@ -21,7 +23,8 @@ var last = new Dictionary<string, decimal>();
 var trades = new List<(DateTime time, string sym, decimal price)>();
 var positions = new Dictionary<string, (decimal qty, decimal entry)>();
 var orders = new Dictionary<long, Order>();
-var listenKeys = new HashSet<string>();
+var listenKeys = new Dictionary<string, DateTime>();
+var keyLife = TimeSpan.FromMinutes(60 / speed);
 var streams = new List<(string key, Channel<string> queue)>();
 long nextId = 1000;
 
@@ -56,7 +59,8 @@ void Update(Order o, string status)
 {
     o.Status = status;
     Console.WriteLine($"{status} {o.Type} {o.Side} {o.Symbol} {o.Quantity}" + (o.Type == "Limit" ? $" @{o.Price}" : "") + $" id={o.Id}" + (status == "Filled" ? $" filled @{o.AveragePrice}" : ""));
-    Push("user/*", new { UpdateData = o });
+    foreach (var key in listenKeys.Keys)
+        Push("user/" + key, new { UpdateData = o });
 }
 
 void Fill(Order o, decimal price)
@@ -109,10 +113,13 @@ IResult Api(string call, JsonNode a)
             });
         case "StartUserStream":
             var key = Guid.NewGuid().ToString("N");
-            listenKeys.Add(key);
+            listenKeys[key] = DateTime.UtcNow + keyLife;
             return Results.Json(key);
         case "KeepAliveUserStream":
-            return listenKeys.Contains((string)a["listenKey"]) ? Results.Json(new { }) : Fail(-1125, "This listenKey does not exist.");
+            if (!listenKeys.ContainsKey((string)a["listenKey"]))
+                return Fail(-1125, "This listenKey does not exist.");
+            listenKeys[(string)a["listenKey"]] = DateTime.UtcNow + keyLife;
+            return Results.Json(new { });
         case "Klines":
             var start = a["startTime"]?.GetValue<DateTime>() ?? DateTime.MinValue;
             var end = a["endTime"]?.GetValue<DateTime>() ?? DateTime.MaxValue;
@@ -198,8 +205,8 @@ app.Map("/ws/trade/{symbol}", (string symbol, HttpContext ctx) => Serve(ctx, "tr
 app.Map("/ws/user/{listenKey}", (string listenKey, HttpContext ctx) =>
 {
     bool known;
-    lock (gate) known = listenKeys.Contains(listenKey);
-    if (known) return Serve(ctx, "user/*");
+    lock (gate) known = listenKeys.ContainsKey(listenKey);
+    if (known) return Serve(ctx, "user/" + listenKey);
     ctx.Response.StatusCode = 401;
     return Task.CompletedTask;
 });
@@ -217,6 +224,16 @@ app.MapPost("/bot{token}/sendMessage", async (HttpContext ctx) =>
 });
 
 await app.StartAsync();
+using var expiry = new Timer(_ =>
+{
+    lock (gate)
+        foreach (var key in listenKeys.Where(k => k.Value < DateTime.UtcNow).Select(k => k.Key).ToList())
+        {
+            listenKeys.Remove(key);
+            Console.WriteLine($"Listen key {key} expired");
+            Push("user/" + key, new { e = "listenKeyExpired" });
+        }
+}, null, 1000, 1000);
 var begin = DateTime.UtcNow;
 Console.WriteLine($"Exchange started at {begin:yyyy-MM-dd HH:mm:ss}Z with {feed.Count} feed lines, wallet {wallet}, speed {speed}.");
 foreach (var (sec, sym, price) in feed)
