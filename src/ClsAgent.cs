@@ -30,7 +30,7 @@ namespace arxWorker {
         public Task<string> DoSmartLimitOrder(ClsOrder order) => broker.DoSmartLimitOrder(order);
         public Task<string> DoLimitOrder(ClsOrder order) => broker.DoLimitOrder(order);
         public Task DoCancelOrder(string symbol, string orderId) => broker.DoCancelOrder(symbol, orderId);
-        public Task<List<QuoteEntry>> apiKlineChuck(string symbol, DateTime dt1, DateTime dt2) => broker.apiKlineChuck(symbol, dt1, dt2);
+        public Task<List<QuoteEntry>> apiKlineChunk(string symbol, DateTime dt1, DateTime dt2) => broker.apiKlineChunk(symbol, dt1, dt2);
         public Task DoCoinbaseReconnect() => broker.DoCoinbaseConnect();
     }
 }

@@ -21,7 +21,7 @@ namespace arxWorker {
         public abstract Task<bool> DoLogin();
         public abstract Task DoLogout();
         public abstract Task DoKeepAlive();
-        public abstract Task<List<QuoteEntry>> apiKlineChuck(string symbol, DateTime dt1, DateTime dt2);
+        public abstract Task<List<QuoteEntry>> apiKlineChunk(string symbol, DateTime dt1, DateTime dt2);
         public abstract Task DoCoinbaseConnect();
         public abstract Task<string> DoMarketOrder(ClsOrder order);
         public abstract Task<string> DoSmartLimitOrder(ClsOrder order);

@@ -186,7 +186,7 @@ namespace arxWorker {
             return info.Data;
         }
 
-        public override async Task<List<QuoteEntry>> apiKlineChuck(string symbol, DateTime dt1, DateTime dt2) {
+        public override async Task<List<QuoteEntry>> apiKlineChunk(string symbol, DateTime dt1, DateTime dt2) {
             var client = new BinanceClient();
             var quotes = new List<QuoteEntry>();
             try {
@@ -379,29 +379,29 @@ namespace arxWorker {
             await DoCoinbaseConnect();
         }
 
-        bool _coinbaseConnnectedSuccess = false;
-        bool _coinbaseConnnecting = false;
+        bool _coinbaseConnectedSuccess = false;
+        bool _coinbaseConnecting = false;
         public override async Task DoCoinbaseConnect() {
             // Reentry guard: error and close events both call here, and only one reconnect loop
             // may run at a time.
-            if ( _coinbaseConnnecting )
+            if ( _coinbaseConnecting )
                 return;
             try {
-                _coinbaseConnnecting = true;
-                _coinbaseConnnectedSuccess = false;
+                _coinbaseConnecting = true;
+                _coinbaseConnectedSuccess = false;
                 int tryCount = 0;
                 // Up to 10 reconnects, each taking at least 15 s (5 s before opening plus 10 s
                 // after). The loop stops as soon as a ticker arrives.
-                while ( !_coinbaseConnnectedSuccess && tryCount < 10 ) {
+                while ( !_coinbaseConnectedSuccess && tryCount < 10 ) {
                     tryCount += 1;
                     await _CoinbaseConnectImp();
                     await Task.Delay(10000);
                 }
-                if ( !_coinbaseConnnectedSuccess ) {
+                if ( !_coinbaseConnectedSuccess ) {
                     AddServerInfo($"Failed to connnect coinbase server with {tryCount} times.");
                 }
             } finally {
-                _coinbaseConnnecting = false;
+                _coinbaseConnecting = false;
             }
         }
         private async Task _CoinbaseConnectImp() {
@@ -478,7 +478,7 @@ namespace arxWorker {
                     var data = o as TickerEvent;
                     // Any parsed ticker counts as a live connection. This stops the retry loop in
                     // DoCoinbaseConnect.
-                    _coinbaseConnnectedSuccess = true;
+                    _coinbaseConnectedSuccess = true;
                     // Coinbase time is taken from its DateTimeOffset without local conversion,
                     // while Binance uses TradeTime. Seconds only pair when both clocks use the
                     // same zone.
@@ -692,13 +692,13 @@ namespace arxWorker {
             var qty = Math.Abs(order.qty);
             var price = order.price;
             var tstr = DateTime.Now.ToString("ddHHmmssffff");
-            var orderId = $"x-{"BROKER_ID"}-{Global.auth.workerId}-{tstr}";
+            var brokerId = $"x-{"BROKER_ID"}-{Global.auth.workerId}-{tstr}";
             var client = new BinanceClient();
             try {
                 int retried = 0;
                 while ( true ) {
                     try {
-                        var info = await client.UsdFuturesApi.Trading.PlaceOrderAsync(symbol, bs, Binance.Net.Enums.FuturesOrderType.Limit, qty, price, null, Binance.Net.Enums.TimeInForce.GoodTillCanceled, null, orderId);
+                        var info = await client.UsdFuturesApi.Trading.PlaceOrderAsync(symbol, bs, Binance.Net.Enums.FuturesOrderType.Limit, qty, price, null, Binance.Net.Enums.TimeInForce.GoodTillCanceled, null, brokerId);
                         this.ValidateInfo(info.Success, info.Error);
                         this.AddServerInfo($"Limit Order: {info.Data.Id} {info.Data.ClientOrderId}");
                         return info.Data.Id.ToString();

@@ -231,7 +231,7 @@ namespace arxWorker
                 DateTime t = DateTime.UtcNow.Date.AddDays(-d).AddHours(hhmm / 100).AddMinutes(hhmm % 100);
                 var bars = new List<QuoteEntry>();
                 foreach (var symbol in Global.quoteSymbols)
-                    bars.AddRange(await Global.agent.apiKlineChuck(symbol, t, t));
+                    bars.AddRange(await Global.agent.apiKlineChunk(symbol, t, t));
                 if (bars.Count != Global.quoteSymbols.Length) continue;
                 list.Add(new QuoteEntry { symbol = Global.tradeCoin, timestamp = t, price = bars[0].price, price2 = bars.Count > 1 ? bars[1].price : 0 });
             }
