@@ -262,8 +262,8 @@ namespace arxWorker {
             } catch ( Exception ex ) {
                 var msg = "onListenKeyExpired exception: " + ex.Message;
                 AddServerInfo(msg);
-                var _x = Global.monitor.SendMessage(msg);
-                var _y = ClsUtil.TeleString(msg);
+                _ = Global.monitor.SendMessage(msg);
+                _ = ClsUtil.TeleString(msg);
             }
         }
 
@@ -340,12 +340,12 @@ namespace arxWorker {
                     if ( retry < 5 ) {
                         msg += $" -- retry {retry}";
                         AddServerInfo(msg);
-                        var _x = Global.monitor.SendMessage(msg);
+                        _ = Global.monitor.SendMessage(msg);
                         await Task.Delay(1001);
                     } else {
                         AddServerInfo(msg);
-                        var _x = Global.monitor.SendMessage(msg);
-                        var _y = ClsUtil.TeleString(msg);
+                        _ = Global.monitor.SendMessage(msg);
+                        _ = ClsUtil.TeleString(msg);
                         break;
                     }
                 }
@@ -535,7 +535,7 @@ namespace arxWorker {
             var tstr = DateTime.Now.ToString("ddHHmmssffff");
             // Client order id made from the worker id and the time of day down to 0.1 ms. Two
             // orders from the same worker in the same tick would get the same id.
-            var brokerId = $"x-{"BROKER_ID"}-{Global.auth.workerId}-{tstr}";
+            var brokerId = $"x-BROKER_ID-{Global.auth.workerId}-{tstr}";
             var client = new BinanceClient();
             try {
                 int retried = 0;
@@ -578,8 +578,8 @@ namespace arxWorker {
             catch ( Exception ex ) {
                 var msg = "DoMarketOrder exception: " + ex.Message;
                 AddServerInfo(msg);
-                var _x = Global.monitor.SendMessage(msg);
-                var _y = ClsUtil.TeleString(msg);
+                _ = Global.monitor.SendMessage(msg);
+                _ = ClsUtil.TeleString(msg);
                 return "";
             }
         }
@@ -592,7 +592,7 @@ namespace arxWorker {
             var bs = order.qty > 0 ? OrderSide.Buy : OrderSide.Sell;
             var qty = Math.Abs(order.qty);
             var tstr = DateTime.Now.ToString("ddHHmmssffff");
-            var brokerId = $"x-{"BROKER_ID"}-{Global.auth.workerId}-{tstr}";
+            var brokerId = $"x-BROKER_ID-{Global.auth.workerId}-{tstr}";
             StgBase stgBase = Global.workStrategy;
             decimal minutes = stgBase.等單時間;
             // Price offset used after the wait runs out is order.price / 1000, rounded down. For
@@ -679,8 +679,8 @@ namespace arxWorker {
         private void SmartLimitOrderError(string msg) {
             msg = "SmartLimitOrder Error: " + msg;
             AddServerInfo(msg);
-            var _x = Global.monitor.SendMessage(msg);
-            var _y = ClsUtil.TeleString(msg);
+            _ = Global.monitor.SendMessage(msg);
+            _ = ClsUtil.TeleString(msg);
         }
         public override async Task<string> DoLimitOrder(ClsOrder order) {
             if ( order.qty == 0 )
@@ -692,7 +692,7 @@ namespace arxWorker {
             var qty = Math.Abs(order.qty);
             var price = order.price;
             var tstr = DateTime.Now.ToString("ddHHmmssffff");
-            var brokerId = $"x-{"BROKER_ID"}-{Global.auth.workerId}-{tstr}";
+            var brokerId = $"x-BROKER_ID-{Global.auth.workerId}-{tstr}";
             var client = new BinanceClient();
             try {
                 int retried = 0;
@@ -731,8 +731,8 @@ namespace arxWorker {
             } catch ( Exception ex ) {
                 var msg = "DoLimitOrder exception: " + ex.Message;
                 AddServerInfo(msg);
-                var _x = Global.monitor.SendMessage(msg);
-                var _y = ClsUtil.TeleString(msg);
+                _ = Global.monitor.SendMessage(msg);
+                _ = ClsUtil.TeleString(msg);
                 return "";
             }
         }
