@@ -234,8 +234,7 @@ namespace arxWorker
                 {
                     await Task.Delay(3000);
                     qe = _last_qe;
-                    decimal old_price = qe.price;
-                    old_price = tr.價格;
+                    decimal old_price = tr.價格;
                     tr.價格 = qe.price;
                     tr.時間 = qe.timestamp.ToString("yyyy/MM/dd HH:mm:ss");
                     Global.AddInfo($"price delay adjust: {old_price} -> {qe.price}");
