@@ -8,7 +8,7 @@ using static arxWorker.Tests.Worker;
 
 namespace arxWorker.Tests
 {
-    // One test a job of JOBS.md, through the program's own classes against stubs/Exchange.
+    // One test for each thing the worker does, through the program's own classes against stubs/Exchange.
     public class JobTests
     {
         static readonly DateTime Day = new DateTime(2026, 1, 5, 0, 0, 0, DateTimeKind.Utc);
